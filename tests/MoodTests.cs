@@ -191,8 +191,8 @@ public class MoodTests
         cameraObject.transform.position = cameraPosition;
         trigger.SendMessage("FixedUpdate");
         MonoBehaviour.StepCoroutines();
-        camera.Render();
-        return Graphics.lastMaterial == null ? 0f : Graphics.lastMaterial.GetVector("_LUTIntensities").x;
+        var material = Render();
+        return material == null ? 0f : material.GetVector("_LUTIntensities").x;
     }
 
     [Fact]
