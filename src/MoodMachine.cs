@@ -24,7 +24,7 @@ public class MoodMachine : MonoBehaviour
 
     /// <summary>
     /// Sized for four because the shader takes four intensities and four LUT slots; a
-    /// moodCountLimit above four would index past this array.
+    /// moodCountLimit above four is held to this array's length.
     /// </summary>
     private MoodInstance[] activeInstances = new MoodInstance[4];
     
@@ -79,6 +79,12 @@ public class MoodMachine : MonoBehaviour
     private void OnDisable()
     {
         HistoGen.Dispose();
+        if (moodMachineMaterial != null)
+        {
+            // CheckResources makes a new one on the next frame after the machine is enabled again.
+            DestroyImmediate(moodMachineMaterial);
+            moodMachineMaterial = null;
+        }
     }
 
     [ImageEffectTransformsToLDR]
@@ -173,14 +179,15 @@ public class MoodMachine : MonoBehaviour
         // are the ones clipped.
         instances.Sort(MoodInstance.comparer);
 
-        if (instances.Count > moodCountLimit)
+        int limit = Mathf.Min(moodCountLimit, activeInstances.Length);
+        if (instances.Count > limit)
         {
             Debug.Log("MoodMachine: There are too many moods active at the same time. Some of them will be clipped.");
         }
         
         // Example: six live moods with a limit of four fill slots 0 to 3 with the four lowest
         // depths.
-        activeInstanceCount = Mathf.Min(instances.Count, moodCountLimit);
+        activeInstanceCount = Mathf.Min(instances.Count, limit);
         for (int i = 0; i < activeInstanceCount; i++)
         {
             activeInstances[i] = instances[i];

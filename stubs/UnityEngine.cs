@@ -25,6 +25,11 @@ namespace UnityEngine
             return live.FirstOrDefault(type.IsInstanceOfType);
         }
 
+        // Nothing is held for an object here, so there is nothing to release.
+        public static void DestroyImmediate(Object obj)
+        {
+        }
+
         // Calls a message method, public or private, by name, as the engine does.
         internal static void Send(object target, string method, params object[] args)
         {

@@ -139,6 +139,12 @@ public class MoodTests
 
         deepInstance.depth = 0;
         Assert.Same(deep.lut, Render().GetTexture("_LUTTexture0"));
+
+        machine.AddMood(NewMood(), 1f, 4);
+        machine.AddMood(NewMood(), 1f, 5);
+        machine.moodCountLimit = 5;
+        Render();
+        Assert.Equal(3, Graphics.lastPass);
     }
 
     [Fact]
