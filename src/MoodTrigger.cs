@@ -40,8 +40,7 @@ public class MoodTrigger : MonoBehaviour
         }
 
         // Checks the pivot point against the axis-aligned bounds, not the rotated box.
-        bool contains = GetComponent<Collider>().bounds.Contains(triggerObject.transform.position);
-        if (contains)
+        if (GetComponent<Collider>().bounds.Contains(triggerObject.transform.position))
         {
             inside = true;
             instance = moodMachine.AddMood(mood, intensity, depth);
@@ -68,8 +67,7 @@ public class MoodTrigger : MonoBehaviour
 
     private void FixedUpdate()
     {
-        bool contains = GetComponent<Collider>().bounds.Contains(triggerObject.transform.position);
-        if (contains)
+        if (GetComponent<Collider>().bounds.Contains(triggerObject.transform.position))
         {
             if (!inside)
             {
